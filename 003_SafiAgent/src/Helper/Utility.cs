@@ -1,0 +1,24 @@
+using System;
+
+using System.Runtime.InteropServices;
+
+namespace SafiAgent.Helper
+{
+    class Utility
+    {
+        const int WM_SYSCOMMAND = 0x0112;
+        const int SC_MONITORPOWER = 0xF170;
+        const int MonitorShutoff = 2;
+        const int HWND_BROADCAST = 0xffff;
+
+        [DllImport("user32.dll", EntryPoint = "SendMessage")]
+        private static extern IntPtr SendMessage(IntPtr hWnd, Int32 Msg, IntPtr wParam, IntPtr lParam);
+
+        public static void EnterSleep()
+        {
+            // Broadcasting WM_SYSCOMMAND with SC_MONITORPOWER and lParam 2 asks Windows to turn
+            // the display off. SendMessage blocks until the recipients return.
+            SendMessage((IntPtr)HWND_BROADCAST, WM_SYSCOMMAND, (IntPtr)SC_MONITORPOWER, (IntPtr)MonitorShutoff);
+        }
+    }
+}

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Win32;
+using System.Management;
+
+namespace TeldaRia
+{
+    /// <summary>
+    /// Builds the monitor list once, at construction: the common monitors plus any SKU-specific
+    /// ones.
+    /// </summary>
+    class FeatureManager : object
+    {
+
+        /// <summary>
+        /// Each type needs a public constructor that takes a ServiceCallback, because
+        /// Activator.CreateInstance passes one.
+        /// </summary>
+        private List<Type> FeaturesForAll = new List<Type>
+        {
+            typeof(TemperatureMonitor),
+            typeof(FirmwareEventMonitor),
+            typeof(USBSwitchMonitor),
+            typeof(KeepExecutionMonitor),
+            typeof(ChargingMonitor),
+        };
+
+        private List<Type> FeaturesForDalradex = new List<Type>
+        {
+            typeof(RdxMonitor),
+        };
+
+        private ServiceCallback _serviceCallback;
+
+        private string productName = "";
+        private string SystemSKU = "";
+        private List<MonitorInterface> Monitors;
+
+        private void LoadProductInformation()
+        {
+            // Get registry
+            try
+            {
+                RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                    Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                RegistryKey subkey = rk.OpenSubKey("HARDWARE\\DESCRIPTION\\System\\BIOS", false);
+                if (subkey != null)
+                {
+                    // The "as string" cast yields null if the registry value is not a string,
+                    // which is why SetFeatureList checks for null.
+                    productName = subkey.GetValue("SystemProductName", "") as string;
+                    SystemSKU = subkey.GetValue("SystemSKU", "") as string;
+                    subkey.Close();
+                    Logger.Info(this, "registry - productName = " + productName, "LoadProductInformation");
+                    Logger.Info(this, "registry - SystemSKU = " + SystemSKU, "LoadProductInformation");
+                }
+                else
+                    Logger.Info(this, "registry - productName - Can't find", "LoadProductInformation");
+                rk.Close();
+            }
+            catch (Exception exception)
+            {
+                Logger.Error(this, "registry - ex = " + exception.Message, "LoadProductInformation");
+            }
+
+            // Get WMI
+            try
+            {
+                // The WMI Model value replaces the registry product name, and with several
+                // instances the last one wins. If WMI throws, the registry value stays.
+                ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
+                foreach (ManagementObject env in finder.Get())
+                {
+                    productName = (string)env["Model"];
+                }
+                if(string.IsNullOrEmpty(productName))
+                    Logger.Error(this, "WMI - productName - Can't find", "LoadProductInformation");
+                else
+                    Logger.Info(this, "WMI - productName = " + productName, "LoadProductInformation");
+
+            }
+            catch (Exception exception)
+            {
+                Logger.Error(this, "WMI - ex = " + exception.Message, "LoadProductInformation");
+            }
+        }
+
+        public FeatureManager(ServiceCallback callback)
+        {
+            _serviceCallback = callback;
+            // Product information must load first, because SetFeatureList reads SystemSKU.
+            LoadProductInformation();
+            SetFeatureList();
+        }
+
+        private void SetFeatureList()
+        {
+            Monitors = new List<MonitorInterface>();
+
+            foreach (Type type in FeaturesForAll)
+            {
+                Monitors.Add(CreateMonitorClassInstace(type));
+            }
+
+            // Only the last three characters are compared, case-sensitively: "X1-AHD" matches,
+            // "X1-ahd" does not.
+            if (SystemSKU != null && SystemSKU.Length >= 3
+                && SystemSKU.Substring(SystemSKU.Length - 3, 3) == "AHD") //If SKU == "AHD", feature is applied
+            {
+                Logger.Info("Features for Dalradex SKU are added.", "SetFeatureList");
+                foreach (Type type in FeaturesForDalradex)
+                {
+                    Monitors.Add(CreateMonitorClassInstace(type));
+                }
+            }
+        }
+
+        /// <summary>
+        /// When NeedFirmwareEventMonitor is 1, this adds another FirmwareEventMonitor. It creates
+        /// the service key if missing, which needs write access to HKLM.
+        /// </summary>
+        private void OverrideFromRegistryConfiguration()
+        {
+            RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+                Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+            RegistryKey subkey = rk.OpenSubKey("System\\CurrentControlSet\\Services\\TeldaRia", false);
+            if (subkey == null)
+                subkey = rk.CreateSubKey("System\\CurrentControlSet\\Services\\TeldaRia", false);
+            if (subkey == null)
+            {
+                Logger.Error(this, "Can't open TeldaRia registry.", "OverrideFromRegistryConfiguration");
+                return;
+            }
+
+            // The (int) cast throws InvalidCastException if the value exists but is not a DWORD.
+            int regSet = (int)subkey.GetValue("NeedFirmwareEventMonitor", 0);
+            if (regSet == 1)
+            {
+                Monitors.Add(CreateMonitorClassInstace(typeof(FirmwareEventMonitor)));
+            }
+            subkey.Close();
+        }
+
+        public void PrintFeatureList(List<MonitorInterface> monitors)
+        {
+            foreach (MonitorInterface monitor in monitors)
+            {
+                Logger.Info(this, String.Format("Feature {0} is enabled.", monitor.GetType().Name), "PrintFeatureList");
+            }
+        }
+
+        /// <summary>
+        /// Returns the internal list itself, so any change a caller makes alters this manager's
+        /// list.
+        /// </summary>
+        public List<MonitorInterface> GetMonitors()
+        {
+            return this.Monitors;
+        }
+
+        /// <summary>
+        /// Throws MissingMethodException if the type lacks a constructor that takes a
+        /// ServiceCallback.
+        /// </summary>
+        public MonitorInterface CreateMonitorClassInstace(Type type)
+        {
+            return (MonitorInterface)Activator.CreateInstance(type, _serviceCallback);
+        }
+    }
+}

@@ -1,0 +1,45 @@
+namespace TeldaRia
+{
+    public enum MONITOR_STATE
+    {
+        OFF,
+        ON,
+        UNKNOWN,
+    }
+
+    /// <summary>
+    /// Start may be called after construction has already begun work, as TemperatureMonitor's timer
+    /// does.
+    /// </summary>
+    interface MonitorInterface
+    {
+        void Start();
+        void Stop();
+    }
+
+    public enum SafiDeviceChangeState
+    {
+        UNLOADED,
+        LOADED,
+    }
+
+    enum HRESULT
+    {
+        S_OK = 0x00000000,
+        S_FALSE = 0x00000001,
+    }
+
+    enum TRACE_LEVEL
+    {
+        NONE = 0,
+        /// <summary>
+        /// Refers to FATAL, so CRITICAL and FATAL are both 1.
+        /// </summary>
+        CRITICAL = TRACE_LEVEL.FATAL,
+        FATAL = 1,
+        ERROR = 2,
+        WARNING = 3,
+        INFORMATION = 4,
+        VERBOSE = 5
+    }
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace KeyboardToastGenerator
+{
+    public partial class App : Application
+    {
+    }
+}
