@@ -9,6 +9,17 @@ using System.Threading.Tasks;
 
 namespace TeldaRia
 {
+    /// <summary>
+    /// Values are passed as ints in AgentStateChangeArgs.State.
+    /// </summary>
+    enum AGENT_STATE_CHANGE
+    {
+        UNKNOWN,
+        STARTED,
+        STOPPED,
+        CRASHED
+    }
+
     public class AgentStateChangeArgs : EventArgs
     {
         public int State { get; set; }

@@ -37,7 +37,7 @@ namespace TeldaRia
         public void OnSessionChange(object sender, QuavilorFirmware.SessionChangeEvent args)
         {
             Logger.Info(this, "+++", "OnSessionChange");
-            if (args == QuavilorFirmware.SessionChangeEvent.SessionLogon)
+            if (args == QuavilorFirmware.SessionChangeEvent.SESSION_LOGON)
             {
 				Logger.Info(this, "SessionLogon", "OnSessionChange");
                 // Changing the stamp makes any running CheckSlowCharger task return on its next

@@ -19,15 +19,11 @@ namespace TeldaRia
         private List<Type> FeaturesForAll = new List<Type>
         {
             typeof(TemperatureMonitor),
-            typeof(FirmwareEventMonitor),
-            typeof(USBSwitchMonitor),
-            typeof(KeepExecutionMonitor),
             typeof(ChargingMonitor),
         };
 
         private List<Type> FeaturesForDalradex = new List<Type>
         {
-            typeof(RdxMonitor),
         };
 
         private ServiceCallback _serviceCallback;
@@ -113,32 +109,6 @@ namespace TeldaRia
                     Monitors.Add(CreateMonitorClassInstace(type));
                 }
             }
-        }
-
-        /// <summary>
-        /// When NeedFirmwareEventMonitor is 1, this adds another FirmwareEventMonitor. It creates
-        /// the service key if missing, which needs write access to HKLM.
-        /// </summary>
-        private void OverrideFromRegistryConfiguration()
-        {
-            RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
-                Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-            RegistryKey subkey = rk.OpenSubKey("System\\CurrentControlSet\\Services\\TeldaRia", false);
-            if (subkey == null)
-                subkey = rk.CreateSubKey("System\\CurrentControlSet\\Services\\TeldaRia", false);
-            if (subkey == null)
-            {
-                Logger.Error(this, "Can't open TeldaRia registry.", "OverrideFromRegistryConfiguration");
-                return;
-            }
-
-            // The (int) cast throws InvalidCastException if the value exists but is not a DWORD.
-            int regSet = (int)subkey.GetValue("NeedFirmwareEventMonitor", 0);
-            if (regSet == 1)
-            {
-                Monitors.Add(CreateMonitorClassInstace(typeof(FirmwareEventMonitor)));
-            }
-            subkey.Close();
         }
 
         public void PrintFeatureList(List<MonitorInterface> monitors)

@@ -1,3 +1,5 @@
+using System;
+
 namespace TeldaRia
 {
     public enum MONITOR_STATE
@@ -17,10 +19,42 @@ namespace TeldaRia
         void Stop();
     }
 
+    /// <summary>
+    /// Holds the ServiceCallback whose events a monitor subscribes to.
+    /// </summary>
+    class MonitorBase
+    {
+        private ServiceCallback m_ServiceCallback;
+
+        public MonitorBase(ServiceCallback serviceCallback)
+        {
+            m_ServiceCallback = serviceCallback;
+        }
+
+        public ServiceCallback GetServiceCallback()
+        {
+            return m_ServiceCallback;
+        }
+    }
+
     public enum SafiDeviceChangeState
     {
         UNLOADED,
         LOADED,
+    }
+
+    public class SafiDeviceChangeArgs : EventArgs
+    {
+        public SafiDeviceChangeState changeState;
+    }
+
+    /// <summary>
+    /// Device event types, as DeviceManagement.NativeMethods names them.
+    /// </summary>
+    enum SafiDeviceChange
+    {
+        DBT_DEVICEARRIVAL = 0x8000,
+        DBT_DEVICEREMOVECOMPLETE = 0x8004,
     }
 
     enum HRESULT

@@ -1,7 +1,7 @@
 using Microsoft.Win32.SafeHandles;
 using System;
 using System.ServiceProcess;
-using SamsungFirmware;
+using QuavilorFirmware;
 using System.Security;
 using TeldaRia.SafiIPC;
 using TeldaRia.Helper;
@@ -11,20 +11,21 @@ using SafiIPCLib.Client;
 
 namespace TeldaRia
 {
-    public partial class Service1 : ServiceBase
+    public partial class Service1 : QuavilorFirmware.ServiceBase
     {
-        private CSamsungFirmware m_samsungFirmware;
+        private CQuavilorFirmware m_quavilorFirmware;
         private ServiceCallback m_ServiceCallback;
 
         /// <summary>
-        /// The callback comes from the firmware object, and each service event below is forwarded
-        /// to it.
+        /// The callback is registered with the firmware object, and each service event below is
+        /// forwarded to it.
         /// </summary>
         public Service1()
         {
             InitializeComponent();
-            m_samsungFirmware = new CSamsungFirmware();
-            m_ServiceCallback = m_samsungFirmware.RegisterServiceCallback();
+            m_quavilorFirmware = new CQuavilorFirmware();
+            m_ServiceCallback = new ServiceCallback();
+            m_quavilorFirmware.RegisterServiceCallback(m_ServiceCallback);
 
             string version = "Version: " + Assembly.GetExecutingAssembly().GetName().Version;
             Logger.Info("================= "+ version + " =============== ", "Service1");

@@ -1,4 +1,4 @@
-using SamsungFirmware;
+using QuavilorFirmware;
 using SafiIPCLib.Client;
 using System;
 using System.Collections.Generic;
@@ -84,7 +84,7 @@ namespace TeldaRia
         /// </summary>
         public void OnShutdown()
         {
-            CSamsungFirmware.TurnOnShutdownLED();
+            CQuavilorFirmware.TurnOnShutdownLED();
 
             Logger.Info(this, "+++", "OnShutdown");
             DoStop();
@@ -125,7 +125,7 @@ namespace TeldaRia
             switch (eventData.EventType)
             {
                 case (ushort)PowerBroadcastStatus.Suspend:
-                    CSamsungFirmware.TurnOnShutdownLED();
+                    CQuavilorFirmware.TurnOnShutdownLED();
                     break;
                 case (ushort)PowerBroadcastStatus.ResumeSuspend:
                     break;

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using TeldaRia.Helper;
 using System.Runtime.InteropServices;
-using SamsungFirmware;
+using QuavilorFirmware;
 using System.Timers;
 
 namespace TeldaRia

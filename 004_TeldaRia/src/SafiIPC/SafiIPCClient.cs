@@ -14,6 +14,14 @@ namespace TeldaRia.SafiIPC
 
         static PipeClient _client;
 
+        /// <summary>
+        /// Command ids as Send takes them.
+        /// </summary>
+        public static class IPC_COMD_ID
+        {
+            public const byte SAFI_IPC_CLASS_TOAST = (byte)SAFI_EVENT_COMMAND.TOAST;
+        }
+
 
         /// <summary>
         /// Connect to the SafiIPC server

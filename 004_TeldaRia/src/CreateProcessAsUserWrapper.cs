@@ -4,7 +4,7 @@ using System.Windows;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
-namespace SafiAgent
+namespace TeldaRia
 {
     /// <summary>
     /// Acts in the first active session, using that session's user token.
