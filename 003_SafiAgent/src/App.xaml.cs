@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using Samsung.Firmware;
+using Quavilor.Firmware;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
@@ -70,6 +70,8 @@ namespace SafiAgent
             {
                 monitor.Stop();
             }
+
+            NotificationManager.Instance.Stop();
 
             IpcChannel.Stop();
 

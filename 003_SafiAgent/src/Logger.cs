@@ -1,5 +1,5 @@
 using Microsoft.Win32;
-using Samsung.Firmware;
+using Quavilor.Firmware;
 using System;
 using System.IO;
 
@@ -12,7 +12,7 @@ namespace SafiAgent
     static class Logger
     {
 
-        private static SamsungFirmware.CSamsungFirmware WPPLogger = null;
+        private static QuavilorFirmware.CQuavilorFirmware WPPLogger = null;
         private static System.Object logLock = new System.Object();
         private static StreamWriter sw = null;
 
@@ -47,7 +47,7 @@ namespace SafiAgent
                 sw = new StreamWriter(Name + "\\SafiAgentLog_" + Environment.UserName + ".txt", true);
                 // Created last, so if anything above throws, the catch leaves WPPLogger null and
                 // tracing stays off.
-                WPPLogger = new SamsungFirmware.CSamsungFirmware();
+                WPPLogger = new QuavilorFirmware.CQuavilorFirmware();
             }
             catch (Exception e)
             {
