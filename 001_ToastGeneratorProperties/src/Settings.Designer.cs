@@ -1,4 +1,4 @@
-namespace ToastGenerator.Properties {
+namespace KeyboardToastGenerator.Properties {
     
     
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]

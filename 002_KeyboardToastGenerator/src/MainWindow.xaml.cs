@@ -331,8 +331,8 @@ namespace KeyboardToastGenerator
                 }
             }
 
-            // With one user argument, these five words are matched first. Only a word that none of
-            // them match falls through to the next block.
+            // With one user argument, the eight firmware words are matched first. Only a word that
+            // none of them match falls through to the next block.
             if (argCount == 2)
             {
                 int idx = 1;
@@ -365,6 +365,12 @@ namespace KeyboardToastGenerator
                 {
                     mToastType = ToastTypes.BATTERY;
                     LogMessageToFile("Toast Type is NETWORK");
+                    return args[idx];
+                }
+                else if (args[idx] == "DFUFAIL" || args[idx] == "INSTALL" || args[idx] == "FWFAIL")
+                {
+                    mToastType = (ToastTypes)Enum.Parse(typeof(ToastTypes), args[idx]);
+                    LogMessageToFile("Toast Type is " + args[idx]);
                     return args[idx];
                 }
             }
@@ -435,6 +441,8 @@ namespace KeyboardToastGenerator
 
                 string pathName = "C:\\Program Files\\WindowsApps";
                 string key = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Appx\\AppxAllUserStore\\Staged\\" + mGalaxySetting;
+                hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                software = hklm.OpenSubKey(key);
 
                 if (software != null)
                 {
@@ -505,7 +513,8 @@ namespace KeyboardToastGenerator
             RegistryKey hklm = null;
             RegistryKey software = null;
             string key = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Appx\\AppxAllUserStore\\Staged\\" + mGalaxySetting;  // Staged Registry
-
+            hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            software = hklm.OpenSubKey(key);
 
             if (software != null)
             {
@@ -874,10 +883,19 @@ namespace KeyboardToastGenerator
                 Directory.CreateDirectory(mKeyboardToastGeneratorPath + "/ToastLogs");
             }
 
+            // UseAppservice's image src points into the folder that FlushIcons fills.
+            if (!IsIconFlashRegistry() || !IsIconFlushed())
+            {
+                FlushIcons();
+            }
+
             if (mCmdArg != null)
             {
                 LogMessageToFile("Toast ID is " + this.mCmdArg);
-                bool isSendSuccess = await UseAppservice1(this.mCmdArg);
+                // The firmware words take UseAppservice1's texts. Every other id takes UseAppservice's
+                // resource strings, NETWORKSETTING too, though it shares NETWORK's type.
+                bool isFirmware = Array.IndexOf(new[] { ToastTypes.START, ToastTypes.COMPLETE, ToastTypes.DISCONNECT, ToastTypes.BATTERY, ToastTypes.DFUFAIL, ToastTypes.INSTALL, ToastTypes.FWFAIL }, mToastType) >= 0 || (mToastType == ToastTypes.NETWORK && this.mCmdArg == "NETWORK");
+                bool isSendSuccess = isFirmware ? await UseAppservice1(this.mCmdArg) : await UseAppservice(this.mCmdArg);
 
                 // Retries indefinitely until the send reports success, one second apart. The
                 // process does not exit until the settings app accepts or finally rejects the
@@ -887,7 +905,7 @@ namespace KeyboardToastGenerator
                     // This sleep runs on the dispatcher thread, so the window processes no
                     // messages during each one-second wait.
                     System.Threading.Thread.Sleep(1000);
-                    isSendSuccess = await UseAppservice1(this.mCmdArg);
+                    isSendSuccess = isFirmware ? await UseAppservice1(this.mCmdArg) : await UseAppservice(this.mCmdArg);
                 }
             }
 

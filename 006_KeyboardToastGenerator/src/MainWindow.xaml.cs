@@ -273,12 +273,17 @@ namespace KeyboardToastGenerator
                     LogMessageToFile("Toast Type is NETWORK");
                     return args[arg_index];
                 }
+                else if (args[arg_index] == "DFUFAIL" || args[arg_index] == "INSTALL" || args[arg_index] == "FWFAIL")
+                {
+                    mToastType = (MainWindow.ToastTypes)Enum.Parse(typeof(MainWindow.ToastTypes), args[arg_index]);
+                    LogMessageToFile("Toast Type is " + args[arg_index]);
+                    return args[arg_index];
+                }
             }
 
             // This block must stay after the one above. For two arguments the block above claims
-            // START, COMPLETE, DISCONNECT, NETWORK and BATTERY first, and the else here turns
-            // every other single argument into NORMAL. That includes DFUFAIL, INSTALL and FWFAIL,
-            // and also "CPCrash", which the constructor then ignores.
+            // the eight firmware words first, and the else here turns every other single argument
+            // into NORMAL. That includes "CPCrash", which the constructor then ignores.
             if (args.Count<string>() == 2)
             {
                 if (args[1] == "NETWORKSETTING")
@@ -598,8 +603,7 @@ namespace KeyboardToastGenerator
                     toastXml += "<visual> <binding template = \"ToastGeneric\" >";
                     LogMessageToFile("toastXml : " + mToastType);
 
-                    // Types without a case here, such as NORMAL, WIFI, ACTIVATED and NONE, still
-                    // send a toast, but its binding holds no text elements.
+                    // ToastStart sends only the firmware words here; every other id goes to UseAppservice.
                     switch (mToastType)
                     {
                         case MainWindow.ToastTypes.START:
@@ -711,12 +715,20 @@ namespace KeyboardToastGenerator
             {
                 Directory.CreateDirectory(mKeyboardToastGeneratorPath + "/ToastLogs");
             }
+            // UseAppservice's image src points into the folder that FlushIcons fills.
+            if (!IsIconFlashRegistry() || !IsIconFlushed())
+            {
+                FlushIcons();
+            }
 
             if (mCmdArg != null)
             {
                 LogMessageToFile("Toast ID is " + mCmdArg);
+                // The firmware words take UseAppservice1's fixed texts. Every other id takes
+                // UseAppservice's resource strings, NETWORKSETTING too, though it shares NETWORK's type.
+                bool isFirmware = Array.IndexOf(new[] { MainWindow.ToastTypes.START, MainWindow.ToastTypes.COMPLETE, MainWindow.ToastTypes.DISCONNECT, MainWindow.ToastTypes.BATTERY, MainWindow.ToastTypes.DFUFAIL, MainWindow.ToastTypes.INSTALL, MainWindow.ToastTypes.FWFAIL }, mToastType) >= 0 || (mToastType == MainWindow.ToastTypes.NETWORK && mCmdArg == "NETWORK");
 
-                bool result_Appservice_FirstCall = await UseAppservice1(mCmdArg);
+                bool result_Appservice_FirstCall = isFirmware ? await UseAppservice1(mCmdArg) : await UseAppservice(mCmdArg);
                 // Each retry waits one second with no cap on attempts, and Thread.Sleep runs on
                 // the dispatcher thread that invoked ToastStart, so the window is blocked between
                 // attempts. The process stays alive until the service accepts or the window is
@@ -724,7 +736,7 @@ namespace KeyboardToastGenerator
                 while (!result_Appservice_FirstCall)
                 {
                     Thread.Sleep(1000);
-                    result_Appservice_FirstCall = await UseAppservice1(mCmdArg);
+                    result_Appservice_FirstCall = isFirmware ? await UseAppservice1(mCmdArg) : await UseAppservice(mCmdArg);
                 }
             }
             Application.Current.Shutdown();
