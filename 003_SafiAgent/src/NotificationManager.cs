@@ -37,7 +37,7 @@ namespace SafiAgent
             GC.KeepAlive(syncLockObj);
 
             // A hidden window receives the display state changes and hands them to the IPC server.
-            _hwndSource = new HwndSource(new HwndSourceParameters("SafiAgentNotification"));
+            _hwndSource = new HwndSource(new HwndSourceParameters("SafiAgentNotification") { WindowStyle = 0 });
             _hwndSource.AddHook(WndProc);
             Guid displayState = GUID_CONSOLE_DISPLAY_STATE;
             _powerNotify = RegisterPowerSettingNotification(_hwndSource.Handle, ref displayState, DEVICE_NOTIFY_WINDOW_HANDLE);
