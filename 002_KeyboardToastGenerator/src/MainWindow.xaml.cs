@@ -565,7 +565,7 @@ namespace KeyboardToastGenerator
             {
                 LogMessageToFile("UseAppservice In");
 
-                AppServiceConnection _conn = new AppServiceConnection();
+                using AppServiceConnection _conn = new AppServiceConnection();
                 _conn.AppServiceName = "com.galaxysetting.service";
                 _conn.PackageFamilyName = mGalaxySetting;
 
@@ -719,7 +719,7 @@ namespace KeyboardToastGenerator
             {
                 LogMessageToFile("UseAppservice In");
 
-                AppServiceConnection _conn = new AppServiceConnection();
+                using AppServiceConnection _conn = new AppServiceConnection();
                 _conn.AppServiceName = "com.galaxysetting.service";                
                 _conn.PackageFamilyName = mGalaxySetting;
 
@@ -902,9 +902,8 @@ namespace KeyboardToastGenerator
                 // message.
                 while (!isSendSuccess)
                 {
-                    // This sleep runs on the dispatcher thread, so the window processes no
-                    // messages during each one-second wait.
-                    System.Threading.Thread.Sleep(1000);
+                    // The wait is awaited, so the dispatcher thread keeps processing messages.
+                    await Task.Delay(1000);
                     isSendSuccess = isFirmware ? await UseAppservice1(this.mCmdArg) : await UseAppservice(this.mCmdArg);
                 }
             }
