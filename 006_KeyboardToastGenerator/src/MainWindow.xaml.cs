@@ -729,13 +729,13 @@ namespace KeyboardToastGenerator
                 bool isFirmware = Array.IndexOf(new[] { MainWindow.ToastTypes.START, MainWindow.ToastTypes.COMPLETE, MainWindow.ToastTypes.DISCONNECT, MainWindow.ToastTypes.BATTERY, MainWindow.ToastTypes.DFUFAIL, MainWindow.ToastTypes.INSTALL, MainWindow.ToastTypes.FWFAIL }, mToastType) >= 0 || (mToastType == MainWindow.ToastTypes.NETWORK && mCmdArg == "NETWORK");
 
                 bool result_Appservice_FirstCall = isFirmware ? await UseAppservice1(mCmdArg) : await UseAppservice(mCmdArg);
-                // Each retry waits one second with no cap on attempts, and Thread.Sleep runs on
-                // the dispatcher thread that invoked ToastStart, so the window is blocked between
+                // Each retry waits one second with no cap on attempts. The wait is awaited, so the
+                // dispatcher thread that invoked ToastStart keeps processing messages between
                 // attempts. The process stays alive until the service accepts or the window is
                 // closed.
                 while (!result_Appservice_FirstCall)
                 {
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                     result_Appservice_FirstCall = isFirmware ? await UseAppservice1(mCmdArg) : await UseAppservice(mCmdArg);
                 }
             }
