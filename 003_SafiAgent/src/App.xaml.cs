@@ -65,15 +65,18 @@ namespace SafiAgent
         protected override void OnExit(ExitEventArgs e)
         {
             // Monitors stop before the IPC channel, and the logger closes last so that these stops
-            // can still log.
-            foreach (var monitor in Monitors)
+            // can still log. A second instance that shut down at once started neither.
+            if (Monitors != null)
             {
-                monitor.Stop();
+                foreach (var monitor in Monitors)
+                {
+                    monitor.Stop();
+                }
             }
 
             NotificationManager.Instance.Stop();
 
-            IpcChannel.Stop();
+            IpcChannel?.Stop();
 
             Logger.Close();
 

@@ -6,8 +6,8 @@ using System.IO;
 namespace SafiAgent
 {
     /// <summary>
-    /// All trace output goes through WPPTrace. Calls made before Open, after Close or after a
-    /// failed Open are dropped silently.
+    /// All trace output goes through WPPTrace. Calls made before Open or after Close are dropped
+    /// silently.
     /// </summary>
     static class Logger
     {
@@ -20,6 +20,8 @@ namespace SafiAgent
         {
             try
             {
+                // Created first, so tracing does not depend on the log file below.
+                WPPLogger = new QuavilorFirmware.CQuavilorFirmware();
                 String appdatalocal = string.Empty;
                 RegistryKey rk = Registry.CurrentUser;
                 String subKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders";
@@ -44,10 +46,8 @@ namespace SafiAgent
                     Directory.CreateDirectory(Name);
                 }
 
+                sw?.Close();
                 sw = new StreamWriter(Name + "\\SafiAgentLog_" + Environment.UserName + ".txt", true);
-                // Created last, so if anything above throws, the catch leaves WPPLogger null and
-                // tracing stays off.
-                WPPLogger = new QuavilorFirmware.CQuavilorFirmware();
             }
             catch (Exception e)
             {
@@ -58,6 +58,8 @@ namespace SafiAgent
 
         public static void Close()
         {
+            sw?.Close();
+            sw = null;
             WPPLogger = null;
         }
 

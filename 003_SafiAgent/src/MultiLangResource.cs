@@ -30,7 +30,7 @@ namespace SafiAgent
 
         public static string GetString(string stringID)
         {
-            return GetString(stringID, System.Threading.Thread.CurrentThread.CurrentCulture);
+            return GetString(stringID, System.Threading.Thread.CurrentThread.CurrentUICulture);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace SafiAgent
         /// </summary>
         private static async Task<bool> UseAppserviceUsingXML(string key, string owner, string template)
         {
-            var appServiceConnection = new AppServiceConnection { AppServiceName = "com.galaxysetting.service", PackageFamilyName = "RalviNex.GalaxyBook_wyx1vj98g3asy" };
+            using var appServiceConnection = new AppServiceConnection { AppServiceName = "com.galaxysetting.service", PackageFamilyName = "RalviNex.GalaxyBook_wyx1vj98g3asy" };
 
             var status = await appServiceConnection.OpenAsync();
             if (status != AppServiceConnectionStatus.Success)
@@ -116,15 +116,15 @@ namespace SafiAgent
                 {
                     string uri = @"C:\Program Files\WindowsApps";
                     string regKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Appx\AppxAllUserStore\Staged\RalviNex.GalaxySetting_wyx1vj98g3asy";
-                    RegistryKey localMachineX64View = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                    using RegistryKey localMachineX64View = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
 
-                    RegistryKey settingKey = localMachineX64View.OpenSubKey(regKey);
+                    using RegistryKey settingKey = localMachineX64View.OpenSubKey(regKey);
                     if (settingKey != null)
                     {
                         string[] familyList = settingKey.GetSubKeyNames();
                         if (familyList.Length > 0)
                         {
-                            RegistryKey familyKey = settingKey.OpenSubKey(familyList[0]);
+                            using RegistryKey familyKey = settingKey.OpenSubKey(familyList[0]);
                             uri = (string)familyKey.GetValue("Path");
 
                             if (System.IO.File.Exists(uri))

@@ -11,14 +11,15 @@ namespace SafiAgent.Helper
         const int MonitorShutoff = 2;
         const int HWND_BROADCAST = 0xffff;
 
-        [DllImport("user32.dll", EntryPoint = "SendMessage")]
-        private static extern IntPtr SendMessage(IntPtr hWnd, Int32 Msg, IntPtr wParam, IntPtr lParam);
+        [DllImport("user32.dll", EntryPoint = "PostMessage")]
+        private static extern bool PostMessage(IntPtr hWnd, Int32 Msg, IntPtr wParam, IntPtr lParam);
 
         public static void EnterSleep()
         {
             // Broadcasting WM_SYSCOMMAND with SC_MONITORPOWER and lParam 2 asks Windows to turn
-            // the display off. SendMessage blocks until the recipients return.
-            SendMessage((IntPtr)HWND_BROADCAST, WM_SYSCOMMAND, (IntPtr)SC_MONITORPOWER, (IntPtr)MonitorShutoff);
+            // the display off. PostMessage returns at once, so a window that is not responding
+            // cannot hold up the caller.
+            PostMessage((IntPtr)HWND_BROADCAST, WM_SYSCOMMAND, (IntPtr)SC_MONITORPOWER, (IntPtr)MonitorShutoff);
         }
     }
 }
