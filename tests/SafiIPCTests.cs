@@ -114,6 +114,23 @@ namespace Tests
         }
 
         [Fact]
+        public void NotificationRequestToAnAgentThatHasExitedFailsWithoutThrowing()
+        {
+            Assert.True(Notification.Connect());
+            server.Stop();
+            try
+            {
+                Assert.False(Notification.WaitAndDispatch());
+            }
+            finally
+            {
+                Notification.Disconnect();
+                Client.Disconnect();
+                server.Start();
+            }
+        }
+
+        [Fact]
         public void ChargingMonitorShowsTheSlowChargerToastAndClearsItOnAFastCharger()
         {
             var callback = new ServiceCallback();

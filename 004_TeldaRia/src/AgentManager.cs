@@ -44,6 +44,7 @@ namespace TeldaRia
         private IntPtr hProcess = IntPtr.Zero;
         private object lockObject = new object();
         private object userNameLock = new object();
+        private bool stopped = false;
 
         public static event EventHandler<AgentStateChangeArgs> AgentChangeOccurred;
 
@@ -52,6 +53,7 @@ namespace TeldaRia
             lock (lockObject)
             {
                 Logger.Info(this, "+++");
+                stopped = false;
                 RunAgentAsUser(arg);
                 // State codes for listeners: 1 after a launch attempt, 2 after Stop, 3 when the
                 // agent exits. State 1 is raised even when the launch was skipped because an agent
@@ -64,19 +66,25 @@ namespace TeldaRia
         {
             Logger.Info(this, "+++");
 
-            // Unregistering first means killing the agent below does not start the restart
-            // callback.
-            if (waitHandle != null)
+            // Taken with the lock, so a relaunch still waiting in the callback sees the stop.
+            lock (lockObject)
             {
-                waitHandle.Unregister(wait);
-                waitHandle = null;
-            }
+                stopped = true;
 
-            if (wait != null)
-            {
-                wait.Close();
-                wait.Dispose();
-                wait = null;
+                // Unregistering first means killing the agent below does not start the restart
+                // callback.
+                if (waitHandle != null)
+                {
+                    waitHandle.Unregister(wait);
+                    waitHandle = null;
+                }
+
+                if (wait != null)
+                {
+                    wait.Close();
+                    wait.Dispose();
+                    wait = null;
+                }
             }
 
             Process[] processList = Process.GetProcesses();
@@ -120,9 +128,10 @@ namespace TeldaRia
             {
                 hProcess = OpenProcess(MAXIMUM_ALLOWED, false, procId);
                 wait = new ManualResetEvent(false);
-                // The event's handle is replaced by the process handle, so the wait completes when
-                // the process exits. -1 waits with no timeout, and true runs the callback at most
-                // once per registration.
+                // The event's own handle is closed and replaced by the process handle, which the
+                // event then owns, so the wait completes when the process exits. -1 waits with no
+                // timeout, and true runs the callback at most once per registration.
+                wait.SafeWaitHandle.Close();
                 wait.Handle = hProcess;
                 waitHandle = ThreadPool.RegisterWaitForSingleObject(wait,
                     new WaitOrTimerCallback(AgentTerminatedCallback), "Terminated", -1, true);
@@ -136,8 +145,8 @@ namespace TeldaRia
             {
                 try
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT UserName " + "FROM Win32_ComputerSystem");
-                    ManagementObjectCollection collection = searcher.Get();
+                    using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT UserName " + "FROM Win32_ComputerSystem");
+                    using ManagementObjectCollection collection = searcher.Get();
                     // Returns null if the query or First() throws; the exception is only logged.
                     userName = (string)collection.Cast<ManagementBaseObject>().First()["UserName"];
                 }
@@ -163,17 +172,15 @@ namespace TeldaRia
                 if (!string.IsNullOrEmpty(str))
                     Logger.Error(this, "state = " + state.ToString());
 
-                waitHandle.Unregister(wait);
-                waitHandle = null;
-
-                wait.Close();
-                wait.Dispose();
-                wait = null;
-
-                // Close process handle
-                if (hProcess != IntPtr.Zero)
+                lock (lockObject)
                 {
-                    CloseHandle(hProcess);
+                    waitHandle.Unregister(wait);
+                    waitHandle = null;
+
+                    // Closing the event closes the process handle it owns.
+                    wait.Close();
+                    wait.Dispose();
+                    wait = null;
                     hProcess = IntPtr.Zero;
                 }
 
@@ -181,10 +188,15 @@ namespace TeldaRia
 
                 await Task.Delay(2000); // Wait 2 sec for case of 'User content is destroyed'
                 // The relaunch registers a new wait, so the agent is restarted after every exit
-                // until Stop unregisters it.
-                RunAgentAsUser("AgentTerminatedCallback");
+                // until Stop, which also ends a relaunch still waiting here.
+                lock (lockObject)
+                {
+                    if (stopped)
+                        return;
+                    RunAgentAsUser("AgentTerminatedCallback");
 
-                AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = 1 });
+                    AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = 1 });
+                }
             }
 
             catch (Exception e)

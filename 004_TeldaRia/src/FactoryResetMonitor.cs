@@ -44,27 +44,32 @@ namespace TeldaRia
 
                 var reagentPath = @"C:\windows\system32\recovery\reagent.xml";
 
-                FileInfo fileInfo = new FileInfo(reagentPath);
-                if (fileInfo.Exists)
+                try
                 {
-                    XmlDocument doc = new XmlDocument();
-                    doc.Load(@"c:\Windows\System32\Recovery\ReAgent.xml");
-
-                    // Matches only an OemTool whose state is exactly '0'. Any other state, or no
-                    // OemTool at all, leaves the file untouched.
-                    XmlNode node = doc.SelectSingleNode("/descendant::WindowsRE/OemTool [@state='0']/@state");
-
-                    if (node != null)
+                    FileInfo fileInfo = new FileInfo(reagentPath);
+                    if (fileInfo.Exists)
                     {
-                        node.InnerText = "1";
-                        doc.Save(@"c:\Windows\System32\Recovery\ReAgent.xml");
-                        Logger.Info("FactoryResetMonitor - OemTool state is forcefully set.");
+                        XmlDocument doc = new XmlDocument();
+                        doc.Load(@"c:\Windows\System32\Recovery\ReAgent.xml");
+
+                        // Matches only an OemTool whose state is exactly '0'. Any other state, or no
+                        // OemTool at all, leaves the file untouched.
+                        XmlNode node = doc.SelectSingleNode("/descendant::WindowsRE/OemTool [@state='0']/@state");
+
+                        if (node != null)
+                        {
+                            node.InnerText = "1";
+                            doc.Save(@"c:\Windows\System32\Recovery\ReAgent.xml");
+                            Logger.Info("FactoryResetMonitor - OemTool state is forcefully set.");
+                        }
                     }
                 }
-
-                // Restores redirection with the saved value. Reached only when the disable call
-                // succeeded.
-                Wow64RevertWow64FsRedirection(oldValue);
+                finally
+                {
+                    // Restores redirection with the saved value, also when the file cannot be
+                    // read or written. Reached only when the disable call succeeded.
+                    Wow64RevertWow64FsRedirection(oldValue);
+                }
 
             }
 

@@ -64,8 +64,9 @@ namespace TeldaRia
             {
                 // The WMI Model value replaces the registry product name, and with several
                 // instances the last one wins. If WMI throws, the registry value stays.
-                ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
-                foreach (ManagementObject env in finder.Get())
+                using ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
+                using ManagementObjectCollection found = finder.Get();
+                foreach (ManagementObject env in found)
                 {
                     productName = (string)env["Model"];
                 }

@@ -51,8 +51,9 @@ namespace TeldaRia {
 		/// owns the returned handle and must close it with CloseHandle.
 		/// </summary>
 		public static IntPtr OpenSAFIDriver() {
-			ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
-			foreach (ManagementObject env in finder.Get()) {
+			using ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
+			using ManagementObjectCollection found = finder.Get();
+			foreach (ManagementObject env in found) {
 				string devid = env["DeviceID"].ToString();
 				if (devid.Contains("SAM") && devid.Contains("0701")) {
 					// Backslashes in the instance ID become '#' and the interface GUID is
@@ -82,8 +83,9 @@ namespace TeldaRia {
 		/// interface GUID.
 		/// </summary>
 		public static IntPtr OpenEmuECDriver() {
-			ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
-			foreach (ManagementObject env in finder.Get()) {
+			using ManagementObjectSearcher finder = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
+			using ManagementObjectCollection found = finder.Get();
+			foreach (ManagementObject env in found) {
 				string devid = env["DeviceID"].ToString();
 				if (devid.Contains("EMEC") && devid.Contains("0001")) {
 					devid = devid.Replace("\\", "#");

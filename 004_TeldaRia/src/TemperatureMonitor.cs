@@ -238,8 +238,9 @@ namespace TeldaRia
         }
 
         /// <summary>
-        /// Little-endian 16-bit result, for example bytes 0x10, 0x0C give 16 + 12 * 256 = 3088.
-        /// Returns 0 on exception.
+        /// Little-endian signed 16-bit result, for example bytes 0x10, 0x0C give 16 + 12 * 256 =
+        /// 3088, and 0xF1, 0xD8 give the -9999 that marks an unsupported command. Returns 0 on
+        /// exception.
         /// </summary>
         public int GetCurrentTemperature()
         {
@@ -256,7 +257,7 @@ namespace TeldaRia
 
                 // The command's bool result is ignored, so a failed call reads whatever is left in
                 // the buffer.
-                res = pRecvBuffer[0] + (pRecvBuffer[1] * 256);
+                res = (short)(pRecvBuffer[0] + (pRecvBuffer[1] * 256));
 
                 Logger.Info(this, "GetCurrentTemperature - res = " + res, "GetCurrentTemperature");
             }

@@ -50,14 +50,9 @@ namespace TeldaRia.SafiIPC
         {
             if (_client != null)
             {
-                if (_client.IsConnected)
-                {
-                    _client.Stop();
+                _client.Stop();
 
-                    // The reference is cleared only when connected, so a stale unconnected client
-                    // stays until the next Connect replaces it.
-                    _client = null;
-                }
+                _client = null;
             }
         }
 
@@ -81,13 +76,13 @@ namespace TeldaRia.SafiIPC
 
             try
             {
-                // A send exception is logged but true is still returned, so Send goes on to wait
-                // for a reply.
+                // A send exception is logged and false is returned, so Send waits for no reply.
                 _client.SendMessage(pkt.ToString());
             }
             catch (Exception ex)
             {
                 Logger.Error("SendMessage() - Exception = " + ex.Message, "SendPacket");
+                return false;
             }
             return true;
         }

@@ -84,12 +84,9 @@ namespace TeldaRia.SafiIPC
         {
             if (_client != null)
             {
-                if (_client.IsConnected)
-                {
-                    _client.Stop();
+                _client.Stop();
 
-                    _client = null;
-                }
+                _client = null;
             }
         }
 
@@ -111,8 +108,15 @@ namespace TeldaRia.SafiIPC
                 }
             }
 
-            // Unlike SafiIPCClient, exceptions here propagate to the notification loop.
-            _client.SendMessage(pkt.ToString());
+            try
+            {
+                _client.SendMessage(pkt.ToString());
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("SendMessage() - Exception = " + ex.Message, "SendPacket");
+                return false;
+            }
 
             return true;
         }
@@ -127,9 +131,16 @@ namespace TeldaRia.SafiIPC
             {
                 string packetString = pkt.ToString();
 
-                packetString = _client.ReceiveMessage();
+                try
+                {
+                    packetString = _client.ReceiveMessage();
 
-                pkt.Parse(packetString);
+                    pkt.Parse(packetString);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("ReceiveMessage() - Exception = " + ex.Message, "ReceivePacket");
+                }
 
             }
             else
