@@ -1,8 +1,10 @@
 using CaldaLio;
 using CaldaLio.SellOut;
 using Microsoft.Win32;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -90,6 +92,29 @@ namespace Tests
             await SellOutManager.Instance.TryAddDevice(false);
 
             Assert.Equal(-1, Added());
+        }
+
+        [Fact]
+        public async Task HttpPostAsync_ASuccessfulReplyReleasesItsConnection()
+        {
+            string prefix = FreePrefix();
+            using (SellOutServer.Server server = new SellOutServer.Server(prefix))
+            {
+                server.Start();
+                // With one connection to the server, the second report waits for the first one's.
+                ServicePointManager.FindServicePoint(new System.Uri(prefix)).ConnectionLimit = 1;
+                byte[] body = Encoding.UTF8.GetBytes("{\"deviceModelName\":\"" + Model + "\"}");
+                for (int report = 0; report < 2; report++)
+                {
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(prefix);
+                    request.Method = "POST";
+                    request.Timeout = 3000;
+                    using (Stream stream = request.GetRequestStream())
+                        stream.Write(body, 0, body.Length);
+
+                    Assert.False((await AsyncHelper.Instance.HttpPostAsync(request, "")).IsError);
+                }
+            }
         }
 
         [Fact]

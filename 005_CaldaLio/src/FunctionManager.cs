@@ -72,12 +72,12 @@ namespace CaldaLio
             try
             {
                 // When the query succeeds, the WMI model replaces the registry value. If there are
-                // several rows, the last one wins.
+                // several rows, the last one wins; a row without a model keeps the name read before.
                 using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_ComputerSystem"))
                 using (System.Management.ManagementObjectCollection collection = searcher.Get())
                     foreach (System.Management.ManagementObject obj in collection)
                     {
-                        productName = (string)obj["Model"];
+                        productName = (string)obj["Model"] ?? productName;
                     }
                 if (string.IsNullOrEmpty(productName))
                 {

@@ -35,14 +35,10 @@ namespace CaldaLio
             {
                 // IsARM forces the 64-bit view even when Environment.Is64BitOperatingSystem is
                 // false. Reading IsARM constructs FunctionManager on first use.
-                RegistryKey regHKLM = RegistryKey.OpenBaseKey(regKey, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
+                using RegistryKey regHKLM = RegistryKey.OpenBaseKey(regKey, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
                 // A missing key is created before writing. Returns true only after the value is
                 // set and flushed, and false on any exception.
-                RegistryKey regKey_Setting = regHKLM.OpenSubKey(regPath, true);
-                if (regKey_Setting == null)
-                {
-                    regKey_Setting = regHKLM.CreateSubKey(regPath);
-                }
+                using RegistryKey regKey_Setting = regHKLM.OpenSubKey(regPath, true) ?? regHKLM.CreateSubKey(regPath);
 
                 regKey_Setting.SetValue(regName, regValue, regValueKind);
                 regKey_Setting.Flush();
@@ -60,14 +56,10 @@ namespace CaldaLio
         {
             try
             {
-                RegistryKey regHKLM = RegistryKey.OpenBaseKey(regKey, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
+                using RegistryKey regHKLM = RegistryKey.OpenBaseKey(regKey, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
                 // Reading a missing key creates it empty. If creation throws, the catch returns
                 // -1.
-                RegistryKey regKey_Setting = regHKLM.OpenSubKey(regPath, false);
-                if (regKey_Setting == null)
-                {
-                    regKey_Setting = regHKLM.CreateSubKey(regPath);
-                }
+                using RegistryKey regKey_Setting = regHKLM.OpenSubKey(regPath, false) ?? regHKLM.CreateSubKey(regPath);
                 // -1 stands for both a missing value and a failed read, so callers cannot tell the
                 // two apart.
                 var result = regKey_Setting.GetValue(regName, -1);
@@ -85,12 +77,8 @@ namespace CaldaLio
         {
             try
             {
-                RegistryKey regHKLM = RegistryKey.OpenBaseKey(regKey, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
-                RegistryKey regKey_Setting = regHKLM.OpenSubKey(regPath, false);
-                if (regKey_Setting == null)
-                {
-                    regKey_Setting = regHKLM.CreateSubKey(regPath);
-                }
+                using RegistryKey regHKLM = RegistryKey.OpenBaseKey(regKey, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
+                using RegistryKey regKey_Setting = regHKLM.OpenSubKey(regPath, false) ?? regHKLM.CreateSubKey(regPath);
                 // A missing value gives "". A non-string value makes the cast throw, and the
                 // method returns null, the same as for any other failure.
                 string result = (string)regKey_Setting.GetValue(regName, "");
@@ -108,8 +96,8 @@ namespace CaldaLio
         {
             try
             {
-                RegistryKey regHKLM = RegistryKey.OpenBaseKey(regHive, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
-                RegistryKey regKey = regHKLM.OpenSubKey(regPath, false);
+                using RegistryKey regHKLM = RegistryKey.OpenBaseKey(regHive, Environment.Is64BitOperatingSystem || FunctionManager.Instance.IsARM ? RegistryView.Registry64 : RegistryView.Registry32);
+                using RegistryKey regKey = regHKLM.OpenSubKey(regPath, false);
                 // True only when the key opens for reading. An exception gives false.
                 return regKey != null;
             }

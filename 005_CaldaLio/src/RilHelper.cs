@@ -341,17 +341,18 @@ namespace CaldaLio
                             LogManagerNameSpace.LogManager.Instance.Log("RilHelper - ResultCallback -_hrDevSpecific return");
                             return;
                         }
-                        strPHONEVERSION = "";
-                        // Each byte becomes the char with the same code, 0 to 255, so the 32 bytes
-                        // give a 32-char string before trimming.
+                        // Built in a local and stored once, so the polling loop never sees part of
+                        // it. Each byte becomes the char with the same code, 0 to 255, so the 32
+                        // bytes give a 32-char string before trimming.
+                        string version = "";
                         foreach (var item in data.szSW)
                         {
-                            strPHONEVERSION += Convert.ToChar(item).ToString();
+                            version += Convert.ToChar(item).ToString();
                         }
 
                         // Only leading and trailing NULs are removed: bytes 'A','B',0,0,... give
                         // "AB", while a NUL in the middle stays.
-                        strPHONEVERSION = strPHONEVERSION.Trim(new char[] { '\0' });
+                        strPHONEVERSION = version.Trim(new char[] { '\0' });
 
                         LogManagerNameSpace.LogManager.Instance.Log("RilHelper - ResultCallback - strPHONEVERSION = " + strPHONEVERSION + ", length = "+strPHONEVERSION.Length);
                     }

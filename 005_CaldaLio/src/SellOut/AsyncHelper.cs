@@ -54,8 +54,10 @@ namespace CaldaLio.SellOut
                                 // after the catch blocks still releases the waiter.
                                 if (httpResponse != null)
                                 {
-                                    StreamReader reader = new StreamReader(httpResponse.GetResponseStream());
-                                    retVal.szResponse = reader.ReadToEnd();
+                                    // Closing the reader closes the response stream, which releases
+                                    // the connection.
+                                    using (StreamReader reader = new StreamReader(httpResponse.GetResponseStream()))
+                                        retVal.szResponse = reader.ReadToEnd();
 
                                     // Success is decided by the body containing this text, not by
                                     // the HTTP status; any 2xx reply without it is still an error.
@@ -95,8 +97,8 @@ namespace CaldaLio.SellOut
                                         {
                                             SellOutManager.Instance.Access_Torken = httpWebResponse.Headers["access_token"];
                                         }
-                                        StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream());
-                                        retVal.szResponse = reader.ReadToEnd();
+                                        using (StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream()))
+                                            retVal.szResponse = reader.ReadToEnd();
                                     }
                                 }
                                 else
@@ -113,9 +115,13 @@ namespace CaldaLio.SellOut
                             }
                             allDone.Set();
                         }, httpRequest);
-                        // With no timeout here, a callback that never fires keeps this pool thread
-                        // blocked indefinitely.
-                        allDone.WaitOne();
+                        // The request's Timeout does not apply to BeginGetResponse, so a reply that
+                        // has not come by then is aborted, and the callback ends with that error.
+                        if (!allDone.WaitOne(httpRequest.Timeout))
+                        {
+                            httpRequest.Abort();
+                            allDone.WaitOne();
+                        }
                     }
                     catch (WebException ex)
                     {
@@ -133,8 +139,8 @@ namespace CaldaLio.SellOut
                                 {
                                     SellOutManager.Instance.Access_Torken = httpWebResponse.Headers["access_token"];
                                 }
-                                StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream());
-                                retVal.szResponse = reader.ReadToEnd();
+                                using (StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream()))
+                                    retVal.szResponse = reader.ReadToEnd();
                             }
                         }
                         else
@@ -223,7 +229,11 @@ namespace CaldaLio.SellOut
                         // already failed.
                         allDone.Set();
                     }, httpRequest);
-                    allDone.WaitOne();
+                    if (!allDone.WaitOne(httpRequest.Timeout))
+                    {
+                        httpRequest.Abort();
+                        allDone.WaitOne();
+                    }
                 });
             }
             catch (WebException ex)
@@ -285,7 +295,11 @@ namespace CaldaLio.SellOut
                         }
                         allDone.Set();
                     }, httpRequest);
-                    allDone.WaitOne();
+                    if (!allDone.WaitOne(httpRequest.Timeout))
+                    {
+                        httpRequest.Abort();
+                        allDone.WaitOne();
+                    }
                 });
             }
             catch (WebException ex)

@@ -85,10 +85,11 @@ namespace CaldaLio.SellOut
     }
 
     /// <summary>
-    /// The heartbeat reply is detected by the element name deviceHeartbeatConfVO, which must match
-    /// this type's name if XmlSerializer reads it.
+    /// The heartbeat reply is detected by the element name deviceHeartbeatConfVO, which XmlRoot
+    /// gives XmlSerializer in place of this type's name.
     /// </summary>
     [DataContract]
+    [XmlRoot("deviceHeartbeatConfVO")]
     public class DeviceHeartbeatConfVO
     {
         /// <summary>

@@ -82,7 +82,7 @@ namespace CaldaLio.SellOut
                     HttpAsyncResult result = await AsyncHelper.Instance.HttpPostAsync(request, Encoding.UTF8.GetString(body));
                     if (!result.IsError)
                     {
-                        XmlSerializer serializer = new XmlSerializer(typeof(DeviceHeartbeatConfVO), new XmlRootAttribute("deviceHeartbeatConfVO"));
+                        XmlSerializer serializer = new XmlSerializer(typeof(DeviceHeartbeatConfVO));
                         DeviceHeartbeatConfVO conf = (DeviceHeartbeatConfVO)serializer.Deserialize(new StringReader(result.szResponse));
                         LogManager.Instance.Log("SellOutManager - TryAddDevice - added, cycle = " + conf.cycle + ", serviceURL = " + conf.serviceURL);
                         RegistryHelper.SetValue(RegistryHive.LocalMachine, RN_DeviceAdded, 1, RegistryValueKind.DWord);
