@@ -55,10 +55,10 @@ namespace TeldaRia
                 Logger.Info(this, "+++");
                 stopped = false;
                 RunAgentAsUser(arg);
-                // State codes for listeners: 1 after a launch attempt, 2 after Stop, 3 when the
-                // agent exits. State 1 is raised even when the launch was skipped because an agent
-                // was already running.
-                AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = 1 });
+                // STARTED follows a launch attempt, STOPPED follows Stop, and CRASHED is raised
+                // when the agent exits. STARTED is raised even when the launch was skipped because
+                // an agent was already running.
+                AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = (int)AGENT_STATE_CHANGE.STARTED });
             }
         }
 
@@ -102,7 +102,7 @@ namespace TeldaRia
                 }
             }
 
-            AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = 2 });
+            AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = (int)AGENT_STATE_CHANGE.STOPPED });
 
         }
 
@@ -184,7 +184,7 @@ namespace TeldaRia
                     hProcess = IntPtr.Zero;
                 }
 
-                AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = 3 });
+                AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = (int)AGENT_STATE_CHANGE.CRASHED });
 
                 await Task.Delay(2000); // Wait 2 sec for case of 'User content is destroyed'
                 // The relaunch registers a new wait, so the agent is restarted after every exit
@@ -195,7 +195,7 @@ namespace TeldaRia
                         return;
                     RunAgentAsUser("AgentTerminatedCallback");
 
-                    AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = 1 });
+                    AgentChangeOccurred?.Invoke(this, new AgentStateChangeArgs { State = (int)AGENT_STATE_CHANGE.STARTED });
                 }
             }
 

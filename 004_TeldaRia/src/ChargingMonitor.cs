@@ -101,7 +101,7 @@ namespace TeldaRia
             QuavilorFirmware.ChargerType chargerType = QuavilorFirmware.ChargerType.CTNone;
             HRESULT ret = (HRESULT)QuavilorFirmware.CQuavilorFirmware.GetChargerType(ref chargerType);
             // Any nonzero HRESULT is treated as no charger, so the caller retries.
-            if ((int)ret != 0)
+            if (ret != HRESULT.S_OK)
                 chargerType = QuavilorFirmware.ChargerType.CTNone;
             Logger.Verbose(this,
                 "GetChargerType=" + chargerType, "CheckIfSlowCharger");

@@ -136,7 +136,7 @@ namespace TeldaRia
         /// </summary>
         public static IntPtr OpenCurrentUserToken()
         {
-            IntPtr pSessionInfo = (IntPtr)0;
+            IntPtr pSessionInfo = IntPtr.Zero;
             UInt32 dwSessionCount = 0;
             UInt32 sessionID = 0;
 
@@ -153,7 +153,7 @@ namespace TeldaRia
                 for (var i = 0; i < (int)dwSessionCount; i++)
                 {
                     // Entries sit back to back, so entry i starts at i times the struct size.
-                    WTS_SESSION_INFO session_info = (WTS_SESSION_INFO)Marshal.PtrToStructure((IntPtr)pSessionInfo + i * Marshal.SizeOf(typeof(WTS_SESSION_INFO)), typeof(WTS_SESSION_INFO));
+                    WTS_SESSION_INFO session_info = (WTS_SESSION_INFO)Marshal.PtrToStructure(pSessionInfo + i * Marshal.SizeOf(typeof(WTS_SESSION_INFO)), typeof(WTS_SESSION_INFO));
                     if (session_info.State == WTS_CONNECTSTATE_CLASS.WTSActive)
                     {
                         if (WTSQueryUserToken(session_info.SessionID, out hUserToken))
@@ -194,7 +194,7 @@ namespace TeldaRia
         /// </summary>
         public static UInt32 LaunchChildProcess(string ChildProcName, string arg, bool cmdShow = true)
         {
-            IntPtr pSessionInfo = (IntPtr)0;
+            IntPtr pSessionInfo = IntPtr.Zero;
             UInt32 dwSessionCount = 0;
             UInt32 sessionID = 0;
             UInt32 pid = 0;
@@ -209,22 +209,22 @@ namespace TeldaRia
             {
                 for (var i = 0; i < (int)dwSessionCount; i++)
                 {
-                    WTS_SESSION_INFO session_info = (WTS_SESSION_INFO)Marshal.PtrToStructure((IntPtr)pSessionInfo + i * Marshal.SizeOf(typeof(WTS_SESSION_INFO)), typeof(WTS_SESSION_INFO));
+                    WTS_SESSION_INFO session_info = (WTS_SESSION_INFO)Marshal.PtrToStructure(pSessionInfo + i * Marshal.SizeOf(typeof(WTS_SESSION_INFO)), typeof(WTS_SESSION_INFO));
                     if (session_info.State == WTS_CONNECTSTATE_CLASS.WTSActive)
                     {
-                        IntPtr hUserToken = (IntPtr)0;
+                        IntPtr hUserToken = IntPtr.Zero;
                         if (WTSQueryUserToken(session_info.SessionID, out hUserToken))
                         {
                             PROCESS_INFORMATION procInfo;
-                            STARTUPINFO stratInfo = new STARTUPINFO();
+                            STARTUPINFO startInfo = new STARTUPINFO();
 
-                            stratInfo.cb = Marshal.SizeOf(typeof(STARTUPINFO));
+                            startInfo.cb = Marshal.SizeOf(typeof(STARTUPINFO));
                             // With cmdShow true no flag is set, so the child keeps its own default
                             // show state.
                             if (!cmdShow)
                             {
-                                stratInfo.dwFlags = STARTF_USESHOWWINDOW;
-                                stratInfo.wShowWindow = (short)SW_HIDE;
+                                startInfo.dwFlags = STARTF_USESHOWWINDOW;
+                                startInfo.wShowWindow = (short)SW_HIDE;
                             }
                             // With no application name, the executable is taken from the first
                             // token of the command line, so a path with spaces needs quotes. For
@@ -234,7 +234,7 @@ namespace TeldaRia
                                 null, ChildProcName + " " + arg,
                                 IntPtr.Zero, IntPtr.Zero,
                                 false, 0,
-                                null, null, ref stratInfo, out procInfo))
+                                null, null, ref startInfo, out procInfo))
                             {
                                 Logger.Info("LaunchChildProcess - CreateProcessAsUser successful! - arg = " + arg + " | pid = " + procInfo.dwProcessId);
 

@@ -9,7 +9,7 @@ namespace TeldaRia
     /// Builds the monitor list once, at construction: the common monitors plus any SKU-specific
     /// ones.
     /// </summary>
-    class FeatureManager : object
+    class FeatureManager
     {
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace TeldaRia
 
             foreach (Type type in FeaturesForAll)
             {
-                Monitors.Add(CreateMonitorClassInstace(type));
+                Monitors.Add(CreateMonitorClassInstance(type));
             }
 
             // Only the last three characters are compared, case-sensitively: "X1-AHD" matches,
@@ -107,7 +107,7 @@ namespace TeldaRia
                 Logger.Info("Features for Dalradex SKU are added.", "SetFeatureList");
                 foreach (Type type in FeaturesForDalradex)
                 {
-                    Monitors.Add(CreateMonitorClassInstace(type));
+                    Monitors.Add(CreateMonitorClassInstance(type));
                 }
             }
         }
@@ -133,7 +133,7 @@ namespace TeldaRia
         /// Throws MissingMethodException if the type lacks a constructor that takes a
         /// ServiceCallback.
         /// </summary>
-        public MonitorInterface CreateMonitorClassInstace(Type type)
+        public MonitorInterface CreateMonitorClassInstance(Type type)
         {
             return (MonitorInterface)Activator.CreateInstance(type, _serviceCallback);
         }

@@ -63,7 +63,7 @@ namespace TeldaRia
         /// <summary>
         /// Logs at ERROR level.
         /// </summary>
-        public static void Log(string log, [CallerMemberName] string memberName = "") // Obsolute
+        public static void Log(string log, [CallerMemberName] string memberName = "") // Obsolete
         {
             Write(TRACE_LEVEL.ERROR, log, memberName);
         }

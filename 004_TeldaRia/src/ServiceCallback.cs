@@ -213,7 +213,7 @@ namespace TeldaRia
 
             // Only arrival or removal for this interface class is forwarded; other device events
             // are logged and dropped.
-            Guid safidevice = new System.Guid("{fd9ff848-46d1-4ce7-8940-6df2f1e6eff6}");
+            Guid safidevice = new Guid("{fd9ff848-46d1-4ce7-8940-6df2f1e6eff6}");
 
             switch (eventData.EventType)
             {
@@ -308,7 +308,7 @@ namespace TeldaRia
 
             if (FirstLoginOccurred != null)
             {
-                FirstLoginOccurred(this, (byte)1);
+                FirstLoginOccurred(this, 1);
             }
         }
 
@@ -335,7 +335,7 @@ namespace TeldaRia
         #endregion
 
         // Sub-processes
-        #region DoSomething
+        #region Monitors
         public void DoStart()
         {
             FeatureManager featureMan = new FeatureManager(this);

@@ -278,7 +278,7 @@ namespace TeldaRia
         {
             Logger.Info(this, "+++", "GetBlockTemperature");
 
-            int[] T = new int[5];
+            int[] blockT = new int[5];
             //0 -High Block
             //1 -High recover Block
             //2 -Low Block
@@ -308,11 +308,11 @@ namespace TeldaRia
 
                     // Each threshold is a little-endian 16-bit pair starting at byte 2; byte 10
                     // holds the charging state flags.
-                    T[0] = pRecvBuffer[2] + (pRecvBuffer[3] * 256);
-                    T[1] = pRecvBuffer[4] + (pRecvBuffer[5] * 256);
-                    T[2] = pRecvBuffer[6] + (pRecvBuffer[7] * 256);
-                    T[3] = pRecvBuffer[8] + (pRecvBuffer[9] * 256);
-                    T[4] = pRecvBuffer[10];
+                    blockT[0] = pRecvBuffer[2] + (pRecvBuffer[3] * 256);
+                    blockT[1] = pRecvBuffer[4] + (pRecvBuffer[5] * 256);
+                    blockT[2] = pRecvBuffer[6] + (pRecvBuffer[7] * 256);
+                    blockT[3] = pRecvBuffer[8] + (pRecvBuffer[9] * 256);
+                    blockT[4] = pRecvBuffer[10];
                 }
                 else
                 {
@@ -324,7 +324,7 @@ namespace TeldaRia
                 Logger.Error(this, "Exception = " + ex.Message, "GetBlockTemperature");
             }
 
-            return T;
+            return blockT;
         }
     }
 }

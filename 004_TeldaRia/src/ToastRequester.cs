@@ -4,8 +4,8 @@ using TeldaRia.SafiIPC;
 namespace TeldaRia
 {
     /// <summary>
-    /// Sends toast requests over SafiIPC as comma-joined UTF-8 text. The number passed to Send
-    /// picks the operation: 1 show, 3 group, 4 clear, 5 image, 6 progress.
+    /// Sends toast requests over SafiIPC as comma-joined UTF-8 text. The sub-command passed to Send,
+    /// a SAFI_EVENT_SUB_COMMAND_TOAST value, picks the operation.
     /// </summary>
     class ToastRequester
     {
@@ -26,10 +26,10 @@ namespace TeldaRia
         {
             // Fields are joined without escaping, so ids must not contain commas or the later
             // fields shift.
-            string preJson = titleId + "," + messageId;
-            byte[] buffer = Encoding.UTF8.GetBytes(preJson);
+            string payload = titleId + "," + messageId;
+            byte[] buffer = Encoding.UTF8.GetBytes(payload);
 
-            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, 1, buffer);
+            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, (byte)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW, buffer);
             // A failed send is only logged; it is never retried.
             if (!success)
                 Logger.Error(this, "Sending SafiIPCClient failed.", "Show");
@@ -37,21 +37,21 @@ namespace TeldaRia
 
         public void ShowInGroup(string titleId, string messageId, string groupName)
         {                        
-			string preJson = titleId + "," + messageId + "," + groupName;
-            byte[] buffer = Encoding.UTF8.GetBytes(preJson);
+			string payload = titleId + "," + messageId + "," + groupName;
+            byte[] buffer = Encoding.UTF8.GetBytes(payload);
 
-            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, 3, buffer);
+            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, (byte)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW_IN_GROUP, buffer);
             if (!success)
                 Logger.Error(this, "Sending SafiIPCClient failed.", "ShowInGroup");
         }
 
         public void ShowInGroupWithImage(string titleId, string messageId, string groupName, string imagePath)
         {
-            string preJson = titleId + "," + messageId + "," + groupName + "," + imagePath;
+            string payload = titleId + "," + messageId + "," + groupName + "," + imagePath;
 
-            byte[] buffer = Encoding.UTF8.GetBytes(preJson);
+            byte[] buffer = Encoding.UTF8.GetBytes(payload);
 
-            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, 5, buffer);
+            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, (byte)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW_IN_GROUP_WITH_IMAGE, buffer);
             if (!success)
                 Logger.Error(this, "Sending SafiIPCClient failed.", "ShowInGroupWithImage");
         }
@@ -60,10 +60,10 @@ namespace TeldaRia
         {
             // progress is sent as decimal text. For example, ("T","M","G",42) is sent as
             // "T,M,G,42".
-            string preJson = titleId + "," + messageId + "," + groupName + "," + progress;
-            byte[] buffer = Encoding.UTF8.GetBytes(preJson);
+            string payload = titleId + "," + messageId + "," + groupName + "," + progress;
+            byte[] buffer = Encoding.UTF8.GetBytes(payload);
 
-            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, 6, buffer);
+            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, (byte)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW_IN_GROUP_WITH_PROGRESS_BAR, buffer);
             if (!success)
                 Logger.Error(this, "Sending SafiIPCClient failed.", "ShowInGroupWithProgressBar");
         }
@@ -72,7 +72,7 @@ namespace TeldaRia
         {
             byte[] buffer = Encoding.UTF8.GetBytes(groupName);
 
-            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, 4, buffer);
+            bool success = SafiIPCClient.Send(SafiIPCClient.IPC_COMD_ID.SAFI_IPC_CLASS_TOAST, (byte)SAFI_EVENT_SUB_COMMAND_TOAST.CLEAR_GROUP, buffer);
             if (!success)
                 Logger.Error(this, "Sending SafiIPCClient failed.", "ClearGroup");
         }

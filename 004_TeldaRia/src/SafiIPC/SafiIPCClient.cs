@@ -108,7 +108,7 @@ namespace TeldaRia.SafiIPC
         }
 
 
-        #region FuncName
+        #region Send
 
         /// <summary>
         /// Succeeds only when the reply is ACK with SUCCESS; a failed receive leaves the default
