@@ -14,7 +14,7 @@ namespace SafiAgent
         public static string GetString(string stringID, CultureInfo cultureInfo)
         {
             string resourceName = "Resources";
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             ResourceManager resourceManager = ResourceManager.CreateFileBasedResourceManager(resourceName, baseDirectory, null);
             string str = resourceManager.GetString(stringID, cultureInfo);
 

@@ -71,16 +71,16 @@ namespace SafiAgent
             return true;
         }
 
-        private string ComposeXMLType2(string szTitle, string szMessage)
+        private string ComposeToastXML(string szTitle, string szMessage)
         {
-            string svg_image = "ms-appx:///setting_logo.png";
+            string logoImage = "ms-appx:///setting_logo.png";
             // Title and message are inserted verbatim, so they must already be valid XML text. A
             // null string gives an empty text element.
-            string template = "<toast activationType=\"Protocol\" launch=\"ms-\"><visual><binding template = \"ToastGeneric\" ><image placement=\"appLogoOverride\" src=\"" + svg_image + "\" /><text>" + szTitle + "</text><text>" + szMessage + "</text></binding></visual></toast>";
+            string template = "<toast activationType=\"Protocol\" launch=\"ms-\"><visual><binding template = \"ToastGeneric\" ><image placement=\"appLogoOverride\" src=\"" + logoImage + "\" /><text>" + szTitle + "</text><text>" + szMessage + "</text></binding></visual></toast>";
             return template;
         }
 
-        private string ComposeXMLType3(string szTitle, string szMessage, string imagePath)
+        private string ComposeToastXMLWithImage(string szTitle, string szMessage, string imagePath)
         {
             // imagePath is the full file path built by the caller.
             string template = "<toast activationType=\"Protocol\" launch=\"ms-\"><visual><binding template = \"ToastGeneric\" ><image src=\"" + imagePath + "\" /><text>" + szTitle + "</text><text>" + szMessage + "</text></binding></visual></toast>";
@@ -90,14 +90,14 @@ namespace SafiAgent
         /// <summary>
         /// progress is a percentage, so 45 becomes 0.45.
         /// </summary>
-        private string ComposeXMLType4(string szTitle, string szMessage, Int32 progress)
+        private string ComposeToastXMLWithProgressBar(string szTitle, string szMessage, Int32 progress)
         {
-            string svg_image = "ms-appx:///setting_logo.png";
+            string logoImage = "ms-appx:///setting_logo.png";
             float valueF = (float)progress / 100;
             Logger.Info("value=" + valueF.ToString());
             // Invariant culture keeps the dot as the decimal separator. Under a comma locale, 0.45
             // would otherwise be written as "0,45".
-            string template = "<toast activationType=\"Protocol\" launch=\"ms-\"><visual><binding template = \"ToastGeneric\" ><image placement=\"appLogoOverride\" src=\"" + svg_image + "\" /><text>" + szTitle + "</text><text>" + szMessage + "</text><progress title = \"Progress\" value = \"" + valueF.ToString(CultureInfo.InvariantCulture) + "\" valueStringOverride = \"\" status = \"\" /></binding></visual></toast>";
+            string template = "<toast activationType=\"Protocol\" launch=\"ms-\"><visual><binding template = \"ToastGeneric\" ><image placement=\"appLogoOverride\" src=\"" + logoImage + "\" /><text>" + szTitle + "</text><text>" + szMessage + "</text><progress title = \"Progress\" value = \"" + valueF.ToString(CultureInfo.InvariantCulture) + "\" valueStringOverride = \"\" status = \"\" /></binding></visual></toast>";
             return template;
         }
 
@@ -176,7 +176,7 @@ namespace SafiAgent
 
             // The call is not awaited. The method returns once the request has started, and its
             // outcome and exceptions are not seen here.
-            UseAppserviceUsingXML(SettingsInterface.authenticationKey, key, ComposeXMLType2(szTitle, szMessage));
+            UseAppserviceUsingXML(SettingsInterface.authenticationKey, key, ComposeToastXML(szTitle, szMessage));
         }
 
         public void ShowToastWithInlineImage(string titleId, string messageId, string groupName, string imagePath)
@@ -207,14 +207,13 @@ namespace SafiAgent
             }
 
             Logger.Verbose(key);
-            UseAppserviceUsingXML(SettingsInterface.authenticationKey, key, ComposeXMLType3(szTitle, szMessage, imageurl));
+            UseAppserviceUsingXML(SettingsInterface.authenticationKey, key, ComposeToastXMLWithImage(szTitle, szMessage, imageurl));
         }
 
         public void ShowToastWithProgressBar(string titleId, string messageId, string groupName, Int32 progress)
         {
             string szTitle = MultiLangResource.GetString(titleId);
             string szMessage = MultiLangResource.GetString(messageId);
-            string BaseDirectoryName = AppDomain.CurrentDomain.BaseDirectory;
 
             string key = "SAFI";
 
@@ -235,7 +234,7 @@ namespace SafiAgent
             }
 
             Logger.Verbose(key);
-            UseAppserviceUsingXML(SettingsInterface.authenticationKey, key, ComposeXMLType4(szTitle, szMessage, progress));
+            UseAppserviceUsingXML(SettingsInterface.authenticationKey, key, ComposeToastXMLWithProgressBar(szTitle, szMessage, progress));
         }
 
         public void ClearGroup(string groupName)

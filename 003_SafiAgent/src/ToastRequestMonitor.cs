@@ -33,14 +33,14 @@ namespace SafiAgent
         {
             Logger.Info("OnToastRequest++");
 
-            if (e.SubCommand == (int)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW) //SAFI_EVENT_SUB_COMMAND_TOAST.SHOW
+            if (e.SubCommand == (int)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW)
             {
                 string stringParams = Encoding.UTF8.GetString(e.Params);
                 // Splitting on NUL as well as comma means a trailing terminator yields an extra
                 // empty token, which still counts toward the minimum length.
-                char[] seperator = { ',', '\0' };
+                char[] separator = { ',', '\0' };
                 // Commas cannot appear inside a field; "Title,Body,Group" gives three tokens.
-                string[] stringTokens = stringParams.Split(seperator);
+                string[] stringTokens = stringParams.Split(separator);
 
                 // SHOW needs title and body; an empty group string is passed for ungrouped toasts.
                 if (stringTokens.Length < 2)
@@ -60,8 +60,8 @@ namespace SafiAgent
             if (e.SubCommand == (int)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW_IN_GROUP)
             {
                 string stringParams = Encoding.UTF8.GetString(e.Params);
-                char[] seperator = { ',', '\0' };
-                string[] stringTokens = stringParams.Split(seperator);
+                char[] separator = { ',', '\0' };
+                string[] stringTokens = stringParams.Split(separator);
 
                 if (stringTokens.Length < 3)
                 {
@@ -83,8 +83,8 @@ namespace SafiAgent
             if (e.SubCommand == (int)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW_IN_GROUP_WITH_IMAGE)
             {
                 string stringParams = Encoding.UTF8.GetString(e.Params);
-                char[] seperator = { ',', '\0' };
-                string[] stringTokens = stringParams.Split(seperator);
+                char[] separator = { ',', '\0' };
+                string[] stringTokens = stringParams.Split(separator);
 
                 if (stringTokens.Length < 4)
                 {
@@ -98,8 +98,8 @@ namespace SafiAgent
             if (e.SubCommand == (int)SAFI_EVENT_SUB_COMMAND_TOAST.SHOW_IN_GROUP_WITH_PROGRESS_BAR)
             {
                 string stringParams = Encoding.UTF8.GetString(e.Params);
-                char[] seperator = { ',', '\0' };
-                string[] stringTokens = stringParams.Split(seperator);
+                char[] separator = { ',', '\0' };
+                string[] stringTokens = stringParams.Split(separator);
 
                 int progress;
                 // The fourth token must parse as an integer; "T,B,G,50" shows progress 50, while

@@ -33,14 +33,10 @@ namespace SafiAgent.SafiIPC
         {
             Logger.Info("SafiIPCServer - Start ++");
 
-            bool isConnected = false;
-
             _server = new PipeServer(GuidSafiIPC);
             _server.ClientConnectedEvent += (object sender, ClientConnectedEventArgs args) =>
             {
-                isConnected = true;
-                var eventArgs = args as ClientConnectedEventArgs;
-                Logger.Info("New client connected. ClientId=" + eventArgs.ClientId);
+                Logger.Info("New client connected. ClientId=" + args.ClientId);
             };
             _server.MessageReceivedEvent += OnMessageReceived;
 
