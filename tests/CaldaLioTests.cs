@@ -23,7 +23,7 @@ namespace Tests
                 bios.SetValue("SystemProductName", Model);
             using (RegistryKey settings = Registry.LocalMachine.CreateSubKey(@"Quavilor\QuavilorSettings"))
                 settings.DeleteValue("SellOutDeviceAdded", false);
-            SellOutManager.Instance.Access_Torken = null;
+            SellOutManager.Instance.Access_Token = null;
         }
 
         private static string FreePrefix()
@@ -56,7 +56,7 @@ namespace Tests
 
                 await SellOutManager.Instance.TryAddDevice(false);
 
-                string token = SellOutManager.Instance.Access_Torken;
+                string token = SellOutManager.Instance.Access_Token;
                 Assert.NotNull(token);
                 Assert.Equal(Model, server.Devices[token].deviceModelName);
                 Assert.Equal(1, Added());
@@ -74,7 +74,7 @@ namespace Tests
             {
                 server.Start();
                 PointAt(prefix);
-                SellOutManager.Instance.Access_Torken = "not-issued-by-the-server";
+                SellOutManager.Instance.Access_Token = "not-issued-by-the-server";
 
                 await SellOutManager.Instance.TryAddDevice(false);
 

@@ -12,7 +12,7 @@ namespace CaldaLio
         /// <summary>
         /// Default subkey for every helper below when no regPath is given.
         /// </summary>
-        private const string RP_Base = "Quavilor\\\\QuavilorSettings";
+        private const string RP_Base = "Quavilor\\QuavilorSettings";
 
         /// <summary>
         /// RegistryHelper constructor

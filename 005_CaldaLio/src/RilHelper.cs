@@ -146,7 +146,7 @@ namespace CaldaLio
                     // only logged.
                     int hr = delegate_RIL_Initialize.Invoke(1, _resultCallback,
                                         _notifyCallback, out dwNotificationClasses,
-                                        (uint)0, IntPtr.Zero, "RILTESTAPP", out _hRil);
+                                        0, IntPtr.Zero, "RILTESTAPP", out _hRil);
 
                     LogManagerNameSpace.LogManager.Instance.Log("RilHelper - Initialize - delegate_RIL_Initialize - hr = " + hr + ", _hRil = " + _hRil.ToString());
                     

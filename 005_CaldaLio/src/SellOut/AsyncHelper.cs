@@ -71,7 +71,7 @@ namespace CaldaLio.SellOut
                                     }
                                     // The token header is always copied, so a successful reply
                                     // without it clears the stored token to null.
-                                    SellOutManager.Instance.Access_Torken = httpResponse.Headers["access_token"];
+                                    SellOutManager.Instance.Access_Token = httpResponse.Headers["access_token"];
                                     // Set runs again after the catch blocks; a second Set on a
                                     // signalled event has no effect.
                                     allDone.Set();
@@ -81,7 +81,7 @@ namespace CaldaLio.SellOut
                             {
                                 LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException1 = " + ex.Message);
                                 retVal.IsError = true;
-                                retVal.ErrorMessage = ex.Message.ToString();
+                                retVal.ErrorMessage = ex.Message;
 
                                 // A WebException from a non-2xx status still carries the server's
                                 // reply; its body and token are kept for the caller.
@@ -95,7 +95,7 @@ namespace CaldaLio.SellOut
                                         // the stored token when it actually sends one.
                                         if(httpWebResponse.Headers["access_token"] != null)
                                         {
-                                            SellOutManager.Instance.Access_Torken = httpWebResponse.Headers["access_token"];
+                                            SellOutManager.Instance.Access_Token = httpWebResponse.Headers["access_token"];
                                         }
                                         using (StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream()))
                                             retVal.szResponse = reader.ReadToEnd();
@@ -111,7 +111,7 @@ namespace CaldaLio.SellOut
                             {
                                 LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - Exception = " + ex.Message);
                                 retVal.IsError = true;
-                                retVal.ErrorMessage = ex.Message.ToString();
+                                retVal.ErrorMessage = ex.Message;
                             }
                             allDone.Set();
                         }, httpRequest);
@@ -127,7 +127,7 @@ namespace CaldaLio.SellOut
                     {
                         LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException2 = " + ex.Message);
                         retVal.IsError = true;
-                        retVal.ErrorMessage = ex.Message.ToString();
+                        retVal.ErrorMessage = ex.Message;
 
                         if (ex.Response != null)
                         {
@@ -137,7 +137,7 @@ namespace CaldaLio.SellOut
                                 LogManagerNameSpace.LogManager.Instance.Log(String.Format("HttpPostAsync - WebException2 - StatusCode = {0:D}, Description = {1}.", httpWebResponse.StatusCode, httpWebResponse.StatusDescription));
                                 if (httpWebResponse.Headers["access_token"] != null)
                                 {
-                                    SellOutManager.Instance.Access_Torken = httpWebResponse.Headers["access_token"];
+                                    SellOutManager.Instance.Access_Token = httpWebResponse.Headers["access_token"];
                                 }
                                 using (StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream()))
                                     retVal.szResponse = reader.ReadToEnd();
@@ -152,7 +152,7 @@ namespace CaldaLio.SellOut
                     catch (Exception ex)
                     {
                         retVal.IsError = true;
-                        retVal.ErrorMessage = ex.Message.ToString();
+                        retVal.ErrorMessage = ex.Message;
                     }
                 });
 
@@ -164,7 +164,7 @@ namespace CaldaLio.SellOut
             catch (Exception ex)
             {
                 retVal.IsError = true;
-                retVal.ErrorMessage = ex.Message.ToString();
+                retVal.ErrorMessage = ex.Message;
                 return retVal;
             }
         }
@@ -286,12 +286,12 @@ namespace CaldaLio.SellOut
                         catch (WebException ex)
                         {
                             retVal.IsError = true;
-                            retVal.ErrorMessage = ex.Message.ToString();
+                            retVal.ErrorMessage = ex.Message;
                         }
                         catch (Exception ex)
                         {
                             retVal.IsError = true;
-                            retVal.ErrorMessage = ex.Message.ToString();
+                            retVal.ErrorMessage = ex.Message;
                         }
                         allDone.Set();
                     }, httpRequest);
@@ -305,12 +305,12 @@ namespace CaldaLio.SellOut
             catch (WebException ex)
             {
                 retVal.IsError = true;
-                retVal.ErrorMessage = ex.Message.ToString();
+                retVal.ErrorMessage = ex.Message;
             }
             catch (Exception ex)
             {
                 retVal.IsError = true;
-                retVal.ErrorMessage = ex.Message.ToString();
+                retVal.ErrorMessage = ex.Message;
             }
             return retVal;
         }

@@ -30,7 +30,7 @@ namespace CaldaLio.SellOut
         /// <summary>
         /// Set by AsyncHelper from the server's access_token reply header; sent back with each report.
         /// </summary>
-        public string Access_Torken { get; set; }
+        public string Access_Token { get; set; }
 
         public async Task TryAddDevice(bool force)
         {
@@ -69,9 +69,9 @@ namespace CaldaLio.SellOut
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.Method = "POST";
                     request.ContentType = "application/json";
-                    if (!string.IsNullOrEmpty(Access_Torken))
+                    if (!string.IsNullOrEmpty(Access_Token))
                     {
-                        request.Headers.Add("access_token", Access_Torken);
+                        request.Headers.Add("access_token", Access_Token);
                     }
                     request.ContentLength = body.Length;
                     using (Stream stream = request.GetRequestStream())
