@@ -109,7 +109,7 @@ namespace KeyboardToastGenerator
         private string QueryResource_FW_String(string ID)
         {
             string[] FolderEntries = Directory.GetDirectories(@"C:\Windows\System32\DriverStore\FileRepository", "keyboardfwupdateservice.inf_arm64_*");
-            int iCount = Directory.GetDirectories(@"C:\Windows\System32\DriverStore\FileRepository", "keyboardfwupdateservice.inf_arm64_*").Length;
+            int iCount = FolderEntries.Length;
             // With no matching folder, FolderEntries is empty and this index throws. The caller's
             // catch then ends the send.
             string recentFolder = FolderEntries[0];
@@ -150,21 +150,20 @@ namespace KeyboardToastGenerator
 
             try
             {
-                Microsoft.Win32.RegistryKey hklm = null;
-                Microsoft.Win32.RegistryKey software = null;
+                Microsoft.Win32.RegistryKey hkcu = null;
+                Microsoft.Win32.RegistryKey quavilorKey = null;
 
                 string key = "Quavilor";
 
-                // Despite the variable name, this opens the current-user hive, so the marker is
-                // per user.
-                hklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                software = hklm.OpenSubKey(key, true);
+                // Opens the current-user hive, so the marker is per user.
+                hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                quavilorKey = hkcu.OpenSubKey(key, true);
 
-                if (software != null)
+                if (quavilorKey != null)
                 {
                     // The stored value must be a DWORD. Any other type makes the cast throw, and
                     // the method then returns true without writing.
-                    int val = (int)software.GetValue("IconFlashed", -1);
+                    int val = (int)quavilorKey.GetValue("IconFlashed", -1);
                     if (val == -1)
                     {
                         retValue = false;
@@ -173,26 +172,26 @@ namespace KeyboardToastGenerator
                 else
                 {
                     // A missing key is created here so the SetValue below has a writable key.
-                    software = hklm.CreateSubKey(key);
+                    quavilorKey = hkcu.CreateSubKey(key);
                     retValue = false;
                 }
 
                 if (!retValue)
                 {
-                    software.SetValue("IconFlashed", 1);
+                    quavilorKey.SetValue("IconFlashed", 1);
                     LogMessageToFile("ToastIcon Registry Flushed");
                 }
 
-                if (hklm != null)
+                if (hkcu != null)
                 {
-                    hklm.Close();
-                    hklm.Dispose(); // even if you close it, lets get rid of it in case the close method doesn't actually get rid of it
+                    hkcu.Close();
+                    hkcu.Dispose(); // even if you close it, lets get rid of it in case the close method doesn't actually get rid of it
                 }
 
-                if (software != null)
+                if (quavilorKey != null)
                 {
-                    software.Close();
-                    software.Dispose(); // even if you close it, lets get rid of it in case the close method doesn't actually get rid of it
+                    quavilorKey.Close();
+                    quavilorKey.Dispose(); // even if you close it, lets get rid of it in case the close method doesn't actually get rid of it
                 }
             }
             catch (Exception ex)
@@ -556,7 +555,7 @@ namespace KeyboardToastGenerator
         /// Builds and sends the firmware update toast. True means stop retrying. A false result
         /// only comes from a failed connection or a failure reply that asks for a retry.
         /// </summary>
-        async private Task<bool> UseAppservice1(string ID)
+        async private Task<bool> UseAppserviceForFirmware(string ID)
         {
             // Starts true, so any exception thrown below, such as a missing resource or a text
             // without a separator, ends the retry loop instead of repeating it.
@@ -709,8 +708,8 @@ namespace KeyboardToastGenerator
         }
 
         /// <summary>
-        /// Same protocol as UseAppservice1, but the toast text, owner and icon come from the
-        /// embedded resources keyed by ID.
+        /// Same protocol as UseAppserviceForFirmware, but the toast text, owner and icon come from
+        /// the embedded resources keyed by ID.
         /// </summary>
         async private Task<bool> UseAppservice(string ID)
         {
@@ -892,10 +891,11 @@ namespace KeyboardToastGenerator
             if (mCmdArg != null)
             {
                 LogMessageToFile("Toast ID is " + this.mCmdArg);
-                // The firmware words take UseAppservice1's texts. Every other id takes UseAppservice's
-                // resource strings, NETWORKSETTING too, though it shares NETWORK's type.
+                // The firmware words take UseAppserviceForFirmware's texts. Every other id takes
+                // UseAppservice's resource strings, NETWORKSETTING too, though it shares NETWORK's
+                // type.
                 bool isFirmware = Array.IndexOf(new[] { ToastTypes.START, ToastTypes.COMPLETE, ToastTypes.DISCONNECT, ToastTypes.BATTERY, ToastTypes.DFUFAIL, ToastTypes.INSTALL, ToastTypes.FWFAIL }, mToastType) >= 0 || (mToastType == ToastTypes.NETWORK && this.mCmdArg == "NETWORK");
-                bool isSendSuccess = isFirmware ? await UseAppservice1(this.mCmdArg) : await UseAppservice(this.mCmdArg);
+                bool isSendSuccess = isFirmware ? await UseAppserviceForFirmware(this.mCmdArg) : await UseAppservice(this.mCmdArg);
 
                 // Retries indefinitely until the send reports success, one second apart. The
                 // process does not exit until the settings app accepts or finally rejects the
@@ -904,7 +904,7 @@ namespace KeyboardToastGenerator
                 {
                     // The wait is awaited, so the dispatcher thread keeps processing messages.
                     await Task.Delay(1000);
-                    isSendSuccess = isFirmware ? await UseAppservice1(this.mCmdArg) : await UseAppservice(this.mCmdArg);
+                    isSendSuccess = isFirmware ? await UseAppserviceForFirmware(this.mCmdArg) : await UseAppservice(this.mCmdArg);
                 }
             }
 

@@ -567,7 +567,7 @@ namespace KeyboardToastGenerator
 
             return isSuccess;
         }
-        private async Task<bool> UseAppservice1(string ID)
+        private async Task<bool> UseAppserviceForFirmware(string ID)
         {
             bool isSuccess = false;
 
@@ -724,19 +724,20 @@ namespace KeyboardToastGenerator
             if (mCmdArg != null)
             {
                 LogMessageToFile("Toast ID is " + mCmdArg);
-                // The firmware words take UseAppservice1's fixed texts. Every other id takes
-                // UseAppservice's resource strings, NETWORKSETTING too, though it shares NETWORK's type.
+                // The firmware words take UseAppserviceForFirmware's fixed texts. Every other id
+                // takes UseAppservice's resource strings, NETWORKSETTING too, though it shares
+                // NETWORK's type.
                 bool isFirmware = Array.IndexOf(new[] { MainWindow.ToastTypes.START, MainWindow.ToastTypes.COMPLETE, MainWindow.ToastTypes.DISCONNECT, MainWindow.ToastTypes.BATTERY, MainWindow.ToastTypes.DFUFAIL, MainWindow.ToastTypes.INSTALL, MainWindow.ToastTypes.FWFAIL }, mToastType) >= 0 || (mToastType == MainWindow.ToastTypes.NETWORK && mCmdArg == "NETWORK");
 
-                bool result_Appservice_FirstCall = isFirmware ? await UseAppservice1(mCmdArg) : await UseAppservice(mCmdArg);
+                bool isSendSuccess = isFirmware ? await UseAppserviceForFirmware(mCmdArg) : await UseAppservice(mCmdArg);
                 // Each retry waits one second with no cap on attempts. The wait is awaited, so the
                 // dispatcher thread that invoked ToastStart keeps processing messages between
                 // attempts. The process stays alive until the service accepts or the window is
                 // closed.
-                while (!result_Appservice_FirstCall)
+                while (!isSendSuccess)
                 {
                     await Task.Delay(1000);
-                    result_Appservice_FirstCall = isFirmware ? await UseAppservice1(mCmdArg) : await UseAppservice(mCmdArg);
+                    isSendSuccess = isFirmware ? await UseAppserviceForFirmware(mCmdArg) : await UseAppservice(mCmdArg);
                 }
             }
             Application.Current.Shutdown();
