@@ -146,6 +146,9 @@ namespace Tests
                     callback.OnPowerEvent(new QuavilorFirmware.PowerEventData { PowerSetting = new Guid("5D3E9A59-E9D5-4B00-A6BD-FF34FF516548"), Data = 0 });
                     SpinWait.SpinUntil(() => toasts.Count > before, 10000);
                 }
+                // The agent sees the toast before it answers: the monitor's task reads that ACK
+                // now, so that the next test's Send does not read it.
+                Thread.Sleep(500);
             });
 
             Assert.Equal(new[] { "3:W10_SETTINGS_SLOW_CHARGER_TITLE,W10_SETTINGS_SLOW_CHARGER,SlowCharger", "4:SlowCharger" }, received);
