@@ -34,9 +34,6 @@ namespace TeldaRia
         [DllImport("kernel32.dll")]
         private static extern IntPtr OpenProcess(uint dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
 
-        [DllImport("KERNEL32.DLL", CharSet = CharSet.Auto, SetLastError = true)]
-        static extern bool CloseHandle(IntPtr hHandle);
-
 
         public const uint MAXIMUM_ALLOWED = 0x2000000;
         private RegisteredWaitHandle waitHandle = null;

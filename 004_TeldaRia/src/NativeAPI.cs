@@ -74,7 +74,6 @@ namespace TeldaRia {
 					fileHandle = IntPtr.Zero;
 				}
 			}
-			finder.Dispose();
 			return IntPtr.Zero;
 		}
 
@@ -102,7 +101,6 @@ namespace TeldaRia {
 					fileHandle = IntPtr.Zero;
 				}
 			}
-			finder.Dispose();
 			return IntPtr.Zero;
 		}
 	}

@@ -42,7 +42,6 @@ namespace CaldaLio
 
                 regKey_Setting.SetValue(regName, regValue, regValueKind);
                 regKey_Setting.Flush();
-                regKey_Setting.Close();
                 return true;
             }
             catch (Exception ex)
@@ -63,7 +62,6 @@ namespace CaldaLio
                 // -1 stands for both a missing value and a failed read, so callers cannot tell the
                 // two apart.
                 var result = regKey_Setting.GetValue(regName, -1);
-                regKey_Setting.Close();
                 return result;
             }
             catch (Exception ex)
@@ -82,7 +80,6 @@ namespace CaldaLio
                 // A missing value gives "". A non-string value makes the cast throw, and the
                 // method returns null, the same as for any other failure.
                 string result = (string)regKey_Setting.GetValue(regName, "");
-                regKey_Setting.Close();
                 return result;
             }
             catch (Exception ex)
