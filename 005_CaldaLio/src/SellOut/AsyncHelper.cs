@@ -115,13 +115,7 @@ namespace CaldaLio.SellOut
                             }
                             allDone.Set();
                         }, httpRequest);
-                        // The request's Timeout does not apply to BeginGetResponse, so a reply that
-                        // has not come by then is aborted, and the callback ends with that error.
-                        if (!allDone.WaitOne(httpRequest.Timeout))
-                        {
-                            httpRequest.Abort();
-                            allDone.WaitOne();
-                        }
+                        WaitOrAbort(allDone, httpRequest);
                     }
                     catch (WebException ex)
                     {
@@ -229,11 +223,7 @@ namespace CaldaLio.SellOut
                         // already failed.
                         allDone.Set();
                     }, httpRequest);
-                    if (!allDone.WaitOne(httpRequest.Timeout))
-                    {
-                        httpRequest.Abort();
-                        allDone.WaitOne();
-                    }
+                    WaitOrAbort(allDone, httpRequest);
                 });
             }
             catch (WebException ex)
@@ -295,11 +285,7 @@ namespace CaldaLio.SellOut
                         }
                         allDone.Set();
                     }, httpRequest);
-                    if (!allDone.WaitOne(httpRequest.Timeout))
-                    {
-                        httpRequest.Abort();
-                        allDone.WaitOne();
-                    }
+                    WaitOrAbort(allDone, httpRequest);
                 });
             }
             catch (WebException ex)
@@ -313,6 +299,19 @@ namespace CaldaLio.SellOut
                 retVal.ErrorMessage = ex.Message;
             }
             return retVal;
+        }
+
+        /// <summary>
+        /// The request's Timeout does not apply to BeginGetResponse, so a reply that has not come
+        /// by then is aborted, and the wait goes on until the callback ends with that error.
+        /// </summary>
+        private static void WaitOrAbort(WaitHandle done, WebRequest httpRequest)
+        {
+            if (!done.WaitOne(httpRequest.Timeout))
+            {
+                httpRequest.Abort();
+                done.WaitOne();
+            }
         }
 
         /// <summary>
